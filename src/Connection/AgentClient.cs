@@ -120,15 +120,13 @@ public class AgentClient
 
         Log.Information($"Connection established to {UrlReader.GetHostNameFromUrl(_configuration.Monitor)}");
         Connected = true;
-        // The marker is written after the key is loaded, but before any call to the server is
-        // proved to succeed.
-        WriteConnectedMarker();
 
         // Report the build ONLY once authenticated - it is what advances the rollback trial
         var repos = Agent(_configuration.Monitor, _configuration.AgentKey);
         // The build is reported only after the key is known and the connection is up, so a build
         // that cannot authenticate never reports itself.
         var server = await repos.GetServerAsync();
+        WriteConnectedMarker();
         _updates.OnConnected(AgentBuild.Version, server.AgentBeat, repos.SendAsync);
     }
 
