@@ -21,9 +21,8 @@ public interface IScheduledCollector
 }
 
 /// <summary>
-/// Collects one kind of report when its interval is due and sends it as its policy says. The last-run
-/// time and the last-sent copy move only once the send has succeeded, so a failed one is retried on
-/// the next cycle.
+/// Collects one kind of report when its interval is due and sends it as its policy says. A failed send
+/// moves neither the last-run time nor the last-sent copy, so it is retried on the next cycle.
 /// </summary>
 public sealed class ScheduledCollector<T> : IScheduledCollector
 {
