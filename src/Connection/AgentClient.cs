@@ -99,7 +99,7 @@ public class AgentClient
             }
             else
             {
-                Log.Warning($"Dns fail to resolve monitor.  Please either use command 'MonitorAgent account <monitorurl>' or 'MonitorAgent admin <monitorurl> <secret> to find your monitor. ");
+                Log.Warning("Dns fail to resolve monitor.  Please either use command 'MonitorAgent account <monitorurl>' or 'MonitorAgent admin <monitorurl> <secret> to find your monitor. ");
             }
         }
         else
